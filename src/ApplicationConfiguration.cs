@@ -6,6 +6,6 @@ internal static class ApplicationConfiguration
         // Applies before any window exists, so controls use GDI text rendering rather than the
         // older GDI+ default.
         Application.SetCompatibleTextRenderingDefault(false);
-        Application.SetHighDpiMode(HighDpiMode.PerMonitorV2);
+        // Per-monitor DPI awareness (PerMonitorV2) is set in App.config, the net48 way.
     }
 }

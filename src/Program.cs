@@ -104,5 +104,12 @@ internal static class Program
 
     // Per-user, so two accounts on one PC don't share or squat on the same pipe name.
     public static string PipeName { get; } =
-        "SollaLin-" + (WindowsIdentity.GetCurrent().User?.Value ?? Environment.UserName);
+        "SollaLin-" + (CurrentSid() ?? Environment.UserName);
+
+    // Mono has no Windows identity and throws; the user name is per user there too.
+    private static string? CurrentSid()
+    {
+        try { return WindowsIdentity.GetCurrent().User?.Value; }
+        catch (NotImplementedException) { return null; }
+    }
 }

@@ -217,7 +217,7 @@ public static class CleanupEngine
             // size would be lost.
             var rb = RecycleBinSize();
             const uint SHERB_NOCONFIRMATION = 0x1, SHERB_NOPROGRESSUI = 0x2, SHERB_NOSOUND = 0x4;
-            var hr = SHEmptyRecycleBin(nint.Zero, null, SHERB_NOCONFIRMATION | SHERB_NOPROGRESSUI | SHERB_NOSOUND);
+            var hr = SHEmptyRecycleBin(IntPtr.Zero, null, SHERB_NOCONFIRMATION | SHERB_NOPROGRESSUI | SHERB_NOSOUND);
             // An empty bin can report failure from SHEmptyRecycleBin; with zero items there is
             // nothing lost by counting it as done, and the adds are then zero.
             if (hr == 0 || rb.Items == 0)

@@ -28,16 +28,16 @@ public static class Check
     /// <summary>
     /// This always turns the finding into an auto fix, even if a guide was attached first.
     /// </summary>
-    public static Finding WithFix(this Finding f, string label, string description, params FixOp[] ops)
+    public static Finding WithFix(this Finding f, string title, string detail, params FixOp[] ops)
     {
         f.FixMode = FixMode.Auto;
-        f.FixLabel = label;
-        f.FixDescription = description;
+        f.FixLabel = title;
+        f.FixDescription = detail;
         f.FixOps.AddRange(ops);
         return f;
     }
 
-    public static Finding WithGuide(this Finding f, string? link, string? linkLabel, params string[] steps)
+    public static Finding WithGuide(this Finding f, string? link = null, string? linkLabel = null, params string[] steps)
     {
         f.GuideSteps.AddRange(steps);
         f.GuideLink = link;

@@ -52,7 +52,7 @@ public static class ScanEngine
     /// Runs all scanners in parallel, each on its own STA thread, then scores
     /// the findings and saves the result and the history.
     /// </summary>
-    public static async Task<ScanResult> RunAsync(string trigger, bool quick, Action<string, int, int>? progress, CancellationToken ct)
+    public static async Task<ScanResult> RunAsync(string trigger, bool quick = false, Action<string, int, int>? progress = null, CancellationToken ct = default)
     {
         // A zero timeout makes a second caller fail at once instead of queueing behind the running
         // scan.

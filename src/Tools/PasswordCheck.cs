@@ -70,7 +70,7 @@ public static class PasswordCheck
         var unique = password.Distinct().Count();
         // Repeated characters are capped. For "aaaaaaaa" the length is 8 with 1 unique character,
         // so the factor is 2 and the result is log2(26)·2 ≈ 9.4.
-        var entropy = Math.Log2(Math.Max(pool, 1)) * Math.Min(password.Length, unique * 2);
+        var entropy = Math.Log(Math.Max(pool, 1), 2) * Math.Min(password.Length, unique * 2);
 
         var lower = password.ToLowerInvariant();
         foreach (var common in new[] { "password", "qwerty", "123456", "letmein", "welcome", "iloveyou", "admin", "dragon", "monkey", "football" })

@@ -31,7 +31,7 @@ public static class BackgroundWork
         }
 
         var previous = ScanEngine.LastResult();
-        var fresh = await ScanEngine.RunAsync("scheduled", syncAccount: true);
+        var fresh = await ScanEngine.RunAsync("scheduled");
         await AccountService.UploadScanAsync(fresh);
 
         var settings = Settings.Current;

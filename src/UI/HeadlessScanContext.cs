@@ -14,7 +14,11 @@ public sealed class HeadlessScanContext : ApplicationContext
 
     public HeadlessScanContext()
     {
-        _ = RunAsync();
+        // Started once the message loop runs: a run with nothing to do ends synchronously, and an
+        // ExitThread before Application.Run would leave the loop waiting for ever.
+        EventHandler? start = null;
+        start = (_, _) => { Application.Idle -= start; _ = RunAsync(); };
+        Application.Idle += start;
     }
 
     private async Task RunAsync()

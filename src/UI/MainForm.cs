@@ -306,8 +306,8 @@ public sealed class MainForm : Form
             {
                 try
                 {
-                    await using var server = new NamedPipeServerStream(
-                        Program.PipeName, PipeDirection.In, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous | PipeOptions.CurrentUserOnly);
+                    using var server = new NamedPipeServerStream(
+                        Program.PipeName, PipeDirection.In, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
                     await server.WaitForConnectionAsync(_shutdown.Token);
                     // One read of at most 256 bytes; the commands are short words, and any text
                     // that doesn't match one is ignored.

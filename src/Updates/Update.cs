@@ -83,8 +83,8 @@ public static class AppUpdater
             // Zero when the server sends no length, in which case no progress is reported.
             var total = resp.Content.Headers.ContentLength ?? 0;
 
-            await using (var src = await resp.Content.ReadAsStreamAsync())
-            await using (var dst = File.Create(file))
+            using (var src = await resp.Content.ReadAsStreamAsync())
+            using (var dst = File.Create(file))
             {
                 var buffer = new byte[81920];
                 long read = 0;
@@ -99,7 +99,7 @@ public static class AppUpdater
             }
 
             // The hash is taken from the file as written, after the write stream is closed.
-            await using (var check = File.OpenRead(file))
+            using (var check = File.OpenRead(file))
             {
                 var hash = await SHA256.HashDataAsync(check);
                 // Convert.ToHexString gives uppercase, hence the case-insensitive comparison.

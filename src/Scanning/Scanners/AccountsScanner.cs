@@ -144,7 +144,7 @@ public sealed class AccountsScanner : IScanner
             yield return Check.WithGuide(
                 Check.WithEvidence(Check.Fail("accounts.blank_password", C, Severity.High,
                     $"{blank.Count} account{(blank.Count == 1 ? " has" : "s have")} no password", "Anyone who can reach this PC, in person or sometimes over the network, can sign in to these accounts."), blank),
-                guide: "ms-settings:signinoptions", guideTitle: "Open Sign-in options",
+                link: "ms-settings:signinoptions", linkLabel: "Open Sign-in options",
                 steps: ["If it's your account: Settings > Accounts > Sign-in options > Password > Add.",
                         "For other accounts: Settings > Accounts > Other users. Remove accounts nobody uses, or sign in as that person and add a password."]);
         else yield return Check.Pass("accounts.blank_password", C, "Every account has a password", "No active account can be used without a password.");
@@ -172,7 +172,7 @@ public sealed class AccountsScanner : IScanner
         yield return Check.WithGuide(
             Check.Info("accounts.admin", C, "You use an administrator account every day",
                 "That's common and fine with User Account Control on. For extra safety, some people keep a separate admin account and use a standard account day to day."),
-            guide: "ms-settings:otherusers", guideTitle: "Open Other users",
+            link: "ms-settings:otherusers", linkLabel: "Open Other users",
             steps: ["Create a second account and make it an Administrator (Settings > Accounts > Other users).",
                     "Sign in with the new admin account, then change your everyday account to a Standard user.",
                     "When something needs admin rights, Windows asks for the admin account's password."]);
@@ -225,7 +225,7 @@ public sealed class AccountsScanner : IScanner
                     FixOp.RegString(@"HKCU\Control Panel\Desktop", "SCRNSAVE.EXE", System.IO.Path.Combine(Environment.SystemDirectory, "scrnsave.scr")),
                     FixOp.Refresh("screensaver"),
                 ]),
-            guide: "ms-settings:lockscreen", guideTitle: "Open Lock screen settings",
+            link: "ms-settings:lockscreen", linkLabel: "Open Lock screen settings",
             steps: ["Or do it yourself: Settings > Personalization > Lock screen > Screen saver.",
                     "Pick a screen saver, set Wait to 10 minutes and tick \"On resume, display logon screen\"."]);
     }
@@ -239,7 +239,7 @@ public sealed class AccountsScanner : IScanner
             // Every 8-digit hex value in the powercfg output is picked up, including any index
             // limits listed before the current values.
             var values = System.Text.RegularExpressions.Regex.Matches(r.Output, @":\s*0x([0-9a-fA-F]{8})")
-                .Select(m => Convert.ToInt32(m.Groups[1].Value, 16)).ToList();
+                .Cast<System.Text.RegularExpressions.Match>().Select(m => Convert.ToInt32(m.Groups[1].Value, 16)).ToList();
             // The current AC and DC values are the last two listed.
             if (values.Count >= 2) return (values[^2], values[^1]);
         }

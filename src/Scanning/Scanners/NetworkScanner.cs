@@ -332,7 +332,7 @@ public sealed class NetworkScanner : IScanner
                         Check.Fail("wifi.current", C, Severity.High, "You're on Wi-Fi with no password",
                             name + " is an open network. Anyone nearby can see unencrypted traffic, and fake hotspots are easy to set up.",
                             "Most websites use HTTPS, but apps, DNS lookups and some sites can still be watched."),
-                        guideUri: "ms-settings:network-wifi", guideLabel: "Open Wi-Fi settings",
+                        link: "ms-settings:network-wifi", linkLabel: "Open Wi-Fi settings",
                         steps: new[]
                         {
                             "Use a password-protected network or your phone's hotspot for anything sensitive.",
@@ -498,7 +498,7 @@ public sealed class NetworkScanner : IScanner
                     "Windows is set to send web traffic via " + shown + ". That's normal for some workplaces, VPNs and security tools. Malware also uses it to spy on browsing.",
                     null),
                 new[] { "Proxy: " + shown }),
-            guideUri: "ms-settings:network-proxy", guideLabel: "Open Proxy settings",
+            link: "ms-settings:network-proxy", linkLabel: "Open Proxy settings",
             steps: new[]
             {
                 "If you don't recognize this proxy, open Settings > Network & internet > Proxy.",

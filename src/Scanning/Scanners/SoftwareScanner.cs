@@ -111,8 +111,8 @@ public sealed class SoftwareScanner : IScanner
                     rule.Title, rule.Why)
                 .WithEvidence(matches.Select(h => (h.Name + " " + h.Version).Trim()))
                 .WithGuide(
-                    action: "ms-settings:appsfeatures",
-                    actionLabel: "Open Installed apps",
+                    link: "ms-settings:appsfeatures",
+                    linkLabel: "Open Installed apps",
                     steps: [
                         rule.Id.StartsWith("vuln.")
                             ? "Download the latest version from the official website, or update it from the Updates page in SollaLin."
@@ -139,7 +139,7 @@ public sealed class SoftwareScanner : IScanner
         // Only the first four numeric runs count, and any run too large for an int reads as 0.
         // Letters are ignored, so "7.13 beta" compares as 7.13.
         static int[] Parts(string v) =>
-            Regex.Matches(v, @"\d+").Select(m => int.TryParse(m.Value, out var n) ? n : 0).Take(4).ToArray();
+            Regex.Matches(v, @"\d+").Cast<Match>().Select(m => int.TryParse(m.Value, out var n) ? n : 0).Take(4).ToArray();
         var a = Parts(installed);
         var b = Parts(minimum);
         // An installed version with no digits at all (empty or unreadable) is never reported as

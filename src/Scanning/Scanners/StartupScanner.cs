@@ -302,7 +302,7 @@ public sealed class StartupScanner : IScanner
                         trust.Signed ? $"Signed by: {trust.Publisher}" : "Not digitally signed" })
                     .WithFix("Disable this task", "Turns the scheduled task off without deleting it.",
                         FixOp.Task(t.Path, enable: false))
-                    .WithGuide(control: "control:schedtasks", controlLabel: "Open Task Scheduler",
+                    .WithGuide(link: "control:schedtasks", linkLabel: "Open Task Scheduler",
                         steps: new[] { "Open Task Scheduler.", $"Find \"{t.Name}\" in Task Scheduler Library, right-click it and choose Disable." }));
             }
         }
