@@ -37,7 +37,7 @@ public static class PasswordCheck
         var prefix = hex[..5];
         var suffix = hex[5..];
 
-        var body = await Http.GetStringAsync("https://api.pwnedpasswords.com/range/" + prefix);
+        var body = await Http.GetStringAsync((Environment.GetEnvironmentVariable("SOLLALIN_PWNED_API") ?? "https://api.pwnedpasswords.com") + "/range/" + prefix);
         foreach (var line in body.Split('\n'))
         {
             var parts = line.Trim().Split(':');
