@@ -50,22 +50,27 @@ public sealed class BridgeHost
         var id = Interlocked.Increment(ref _nextId);
         var body = new JsonObject { ["id"] = id, ["method"] = method, ["params"] = JsonNode.Parse(Core.Json.Serialize(parameters ?? new { })) };
         var deadline = DateTime.UtcNow.AddSeconds(60);
-        // The loopback server comes up once the form has loaded; until then the post is refused.
+        long cursor;
+        // The loopback server comes up once the form has loaded; until then the page can't reach it.
         while (true)
         {
             try
             {
-                using var post = new HttpRequestMessage(HttpMethod.Post, Base + "/__webview/post") { Content = new StringContent(body.ToJsonString(), Encoding.UTF8, "application/json") };
-                post.Headers.Add("X-Page", "/index.html");
-                (await Http.SendAsync(post)).EnsureSuccessStatusCode();
+                cursor = JsonNode.Parse(await Http.GetStringAsync(Base + "/__webview/poll?after=-1"))!["cursor"]!.GetValue<long>();
                 break;
             }
             catch (HttpRequestException) when (DateTime.UtcNow < deadline) { await Task.Delay(200); }
         }
+        using (var post = new HttpRequestMessage(HttpMethod.Post, Base + "/__webview/post") { Content = new StringContent(body.ToJsonString(), Encoding.UTF8, "application/json") })
+        {
+            post.Headers.Add("X-Page", "/index.html");
+            (await Http.SendAsync(post)).EnsureSuccessStatusCode();
+        }
         while (DateTime.UtcNow < deadline)
         {
-            var messages = JsonNode.Parse(await Http.GetStringAsync(Base + "/__webview/poll"))!.AsArray();
-            if (messages.OfType<JsonObject>().FirstOrDefault(m => m["id"]?.GetValue<int>() == id) is { } reply) return reply;
+            var answer = JsonNode.Parse(await Http.GetStringAsync(Base + "/__webview/poll?after=" + cursor))!;
+            cursor = answer["cursor"]!.GetValue<long>();
+            if (answer["messages"]!.AsArray().OfType<JsonObject>().FirstOrDefault(m => m["id"]?.GetValue<int>() == id) is { } reply) return reply;
         }
         throw new TimeoutException("No reply to " + method);
     }
