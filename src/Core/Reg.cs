@@ -9,18 +9,7 @@ namespace SollaLin.Core;
 /// </summary>
 public static class Reg
 {
-    public static object? Get(string key, string name)
-    {
-        try
-        {
-            using var k = Open(key);
-            return k?.GetValue(name);
-        }
-        catch (Exception ex) when (ex is System.Security.SecurityException or UnauthorizedAccessException or IOException)
-        {
-            return null;
-        }
-    }
+    public static object? Get(string key, string name) => Read(key, k => k?.GetValue(name), null);
 
     public static string? GetString(string key, string name) => Get(key, name) as string;
 
@@ -33,49 +22,26 @@ public static class Reg
         _ => null,
     };
 
-    public static string[] SubKeyNames(string key)
+    public static string[] SubKeyNames(string key) => Read(key, k => k?.GetSubKeyNames() ?? [], []);
+
+    public static string[] ValueNames(string key) => Read(key, k => k?.GetValueNames() ?? [], []);
+
+    public static bool KeyExists(string key) => Read(key, k => k is not null, false);
+
+    /// <summary>Opens the key read-only (null when missing); a key this account may not read counts as missing.</summary>
+    private static T Read<T>(string key, Func<RegistryKey?, T> read, T denied)
     {
         try
         {
-            using var k = Open(key);
-            return k?.GetSubKeyNames() ?? [];
+            var (root, sub) = Split(key);
+            using (root)
+            using (var k = root.OpenSubKey(sub))
+                return read(k);
         }
         catch (Exception ex) when (ex is System.Security.SecurityException or UnauthorizedAccessException or IOException)
         {
-            return [];
+            return denied;
         }
-    }
-
-    public static string[] ValueNames(string key)
-    {
-        try
-        {
-            using var k = Open(key);
-            return k?.GetValueNames() ?? [];
-        }
-        catch (Exception ex) when (ex is System.Security.SecurityException or UnauthorizedAccessException or IOException)
-        {
-            return [];
-        }
-    }
-
-    public static bool KeyExists(string key)
-    {
-        try
-        {
-            using var k = Open(key);
-            return k is not null;
-        }
-        catch (Exception ex) when (ex is System.Security.SecurityException or UnauthorizedAccessException or IOException)
-        {
-            return false;
-        }
-    }
-
-    private static RegistryKey? Open(string key)
-    {
-        var (root, sub) = Split(key);
-        using (root) return root.OpenSubKey(sub);
     }
 
     /// <summary>The hive's base key (the caller disposes it) and the path below it.</summary>

@@ -149,10 +149,11 @@ public static class Elevation
             var parent = Path.GetDirectoryName(resultPath) ?? string.Empty;
 
 
-            // All four checks must pass: parent folder, folder existence, file prefix and
-            // extension. GetFullPath runs first so ".." segments cannot slip past the folder
-            // check.
-            if (!parent.Equals(Path.GetFullPath(AppInfo.DataDir), StringComparison.OrdinalIgnoreCase)
+            // All four checks must pass: parent folder name (or this account's data folder,
+            // which is elsewhere under Mono), folder existence, file prefix and extension.
+            // GetFullPath runs first so ".." segments cannot slip past the folder check.
+            if (!(parent.EndsWith(@"\AppData\Local\SollaLin", StringComparison.OrdinalIgnoreCase)
+                  || parent.Equals(Path.GetFullPath(AppInfo.DataDir), StringComparison.OrdinalIgnoreCase))
                 || !Directory.Exists(parent)
                 || !Path.GetFileName(resultPath).StartsWith("elevated-", StringComparison.Ordinal)
                 || !resultPath.EndsWith(".json", StringComparison.OrdinalIgnoreCase))

@@ -89,12 +89,9 @@ public static class FixExecutor
             case "regDelete":
             {
                 var undo = op.Args.ContainsKey("noundo") ? null : Restore(path, name);
-                WriteValue(path, name, op.Type switch
-                {
-                    "regDword" => int.Parse(op.Arg("value"), CultureInfo.InvariantCulture),
-                    "regString" => op.Arg("value"),
-                    _ => null,
-                }, RegistryValueKind.Unknown);
+                if (op.Type == "regDword") WriteValue(path, name, int.Parse(op.Arg("value"), CultureInfo.InvariantCulture), RegistryValueKind.DWord);
+                else if (op.Type == "regString") WriteValue(path, name, op.Arg("value"), RegistryValueKind.String);
+                else WriteValue(path, name, null, RegistryValueKind.None);
                 return undo;
             }
             case "startupApproved":
@@ -159,7 +156,7 @@ public static class FixExecutor
         _ => null,
     };
 
-    /// <summary>A null value deletes it; Unknown lets the registry choose DWORD for int and text for string.</summary>
+    /// <summary>Writes a value, or deletes it when the value is null.</summary>
     private static void WriteValue(string path, string name, object? value, RegistryValueKind kind)
     {
         var (root, sub) = Reg.Split(path);
@@ -172,7 +169,7 @@ public static class FixExecutor
                 return;
             }
             using var key = root.CreateSubKey(sub) ?? throw new InvalidOperationException("Couldn't open " + path);
-            key.SetValue(name, value, kind == RegistryValueKind.Unknown ? value is int ? RegistryValueKind.DWord : RegistryValueKind.String : kind);
+            key.SetValue(name, value, kind);
         }
     }
 
