@@ -44,6 +44,13 @@ public sealed class BridgeHost
         Assert.True(ready.Wait(TimeSpan.FromSeconds(30)), "The window didn't open.");
     }
 
+    /// <summary>Runs work on the window's UI thread, as its event handlers run; null when it doesn't come back in 30 seconds.</summary>
+    public object? OnUiThread(Func<object> work)
+    {
+        var call = _form!.BeginInvoke(work);
+        return call.AsyncWaitHandle.WaitOne(TimeSpan.FromSeconds(30)) ? _form.EndInvoke(call) : null;
+    }
+
     /// <summary>Posts {id, method, params} as the page does and waits for the reply with that id.</summary>
     public async Task<JsonObject> CallAsync(string method, object? parameters = null)
     {
@@ -91,5 +98,13 @@ public class BridgeTests
         var unknown = await host.CallAsync("no.such.method");
         Assert.False(unknown["ok"]!.GetValue<bool>());
         Assert.Equal("unknown_method", unknown["error"]!["code"]!.GetValue<string>());
+    }
+
+    [Fact]
+    public void Proc_run_returns_on_the_window_thread()
+    {
+        // Elevated, SollaLin applies fixes that run Windows' tools through Proc.Run on this thread.
+        var result = (Core.ProcResult?)BridgeHost.Shared.OnUiThread(() => Core.Proc.Run("/bin/sh", ["-c", "sleep 1; echo ran; exit 3"], TimeSpan.FromSeconds(10)));
+        Assert.Equal(("ran", 3), (result?.Output.Trim(), result?.ExitCode));
     }
 }
