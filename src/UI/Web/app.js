@@ -173,12 +173,12 @@ function drawHistory(points) {
     points.map((p, i) => `<circle cx="${x(i)}" cy="${115 - p.score * 1.1}" r="3" fill="#7cc4ff"><title>${p.score} · ${when(p.at)}</title></circle>`).join('');
 }
 
-function scan(quick) {
+function scan(quick, afterFix) {
   return run(null, async () => {
     $('scan').disabled = $('quick-scan').disabled = true;
     $('cancel-scan').hidden = false;
     try {
-      lastScan = await call('scan.run', { quick });
+      lastScan = await call('scan.run', { quick, afterFix });
       drawHome();
       drawIssues();
       drawHistory(await call('scan.history'));
@@ -218,8 +218,11 @@ function drawIssues() {
         h('button', { onclick: run(null, async () => {
           const r = await call('fix.apply', { ids: [f.id] });
           const o = r.outcomes[0];
-          fill(result, h('p', { class: o && o.ok ? '' : 'error' }, o && o.ok ? 'Fixed.' : (o ? o.error : 'Nothing was changed.')),
-            r.needsRestart ? h('p', {}, 'Restart your PC to finish this fix.') : null);
+          fill(result, h('p', { class: o && o.ok ? '' : 'error' }, o && o.ok ? 'Fixed.' : (o ? o.error : 'Nothing was changed.')));
+          // A rescan lets the finding and the score follow the fix; it redraws this card, so a restart
+          // still needed shows as a notice.
+          if (o && o.ok) await scan(false, true)();
+          if (r.needsRestart) notice('Restart your PC', 'Restart your PC to finish this fix.');
         }) }, f.fixLabel || 'Fix'),
         h('span', { class: 'muted' }, f.fixDescription || '', f.requiresAdmin ? ' (asks for administrator permission)' : '')) : null,
       f.guideSteps.length ? h('details', {}, h('summary', {}, f.fixMode === 'auto' ? 'Or do it yourself' : 'How to fix it'),
