@@ -63,7 +63,8 @@ public sealed class ManagementObjectSearcher(ManagementScope scope, ObjectQuery 
         using var doc = JsonDocument.Parse(File.ReadAllText(file));
 
         var scopeName = scope.Path.Replace(@"\\.\", "").Trim('\\');
-        var ns = Find(doc.RootElement, scopeName) ?? throw new ManagementException("Invalid namespace " + scope.Path);
+        // A namespace is an object of classes; a note such as "_about" isn't one.
+        var ns = Find(doc.RootElement, scopeName) is { ValueKind: JsonValueKind.Object } found ? found : throw new ManagementException("Invalid namespace " + scope.Path);
         var instances = Find(ns, m.Groups["cls"].Value) ?? throw new ManagementException("Invalid class " + m.Groups["cls"].Value);
 
         var conditions = m.Groups["where"].Success
