@@ -318,11 +318,10 @@ public static class CleanupEngine
     }
 
     /// <summary>
-    /// Pack = 4 matches the shell's SHQUERYRBINFO layout, where the two 64-bit counts follow the
-    /// 4-byte size with no padding. With default packing the longs would shift by 4 bytes and the
-    /// size would be read from the wrong offset.
+    /// The 64-bit shell's SHQUERYRBINFO has natural alignment: 4 bytes of padding follow the 4-byte
+    /// size, so the two 64-bit counts start at offset 8.
     /// </summary>
-    [StructLayout(LayoutKind.Sequential, Pack = 4)]
+    [StructLayout(LayoutKind.Sequential)]
     private struct ShQueryRbInfo
     {
         public int cbSize;
@@ -332,8 +331,8 @@ public static class CleanupEngine
 
     private static (long Bytes, long Items) RecycleBinSize()
     {
-        // The shell checks cbSize against the structure it expects; with Pack = 4 this is 4 + 8 +
-        // 8 = 20 bytes.
+        // The shell checks cbSize against the structure it expects: 4 + 4 (padding) + 8 + 8 = 24
+        // bytes.
         var info = new ShQueryRbInfo { cbSize = Marshal.SizeOf<ShQueryRbInfo>() };
         return SHQueryRecycleBin(null, ref info) == 0
             ? (info.i64Size, info.i64NumItems)

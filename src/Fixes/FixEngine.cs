@@ -173,15 +173,17 @@ public static class FixEngine
                     return ex.Message; // person declined / helper broke
                 }
             }
+            var ordinaryFailures = failures.Count;
             foreach (var op in refresh)
             {
                 try { FixExecutor.Execute(op); }
                 catch (Exception ex) { failures.Add(ex.Message); }
             }
 
-            // Undo counts as failed only when every non-refresh inverse failed; with no ordinary
-            // ops, refresh failures alone still mark the entry undone.
-            if (failures.Count > 0 && failures.Count == ordinary.Count)
+            // Undo counts as failed only when every non-refresh inverse failed; refresh failures
+            // don't count towards that, and with no ordinary ops they alone still mark the entry
+            // undone.
+            if (ordinaryFailures > 0 && ordinaryFailures == ordinary.Count)
                 return failures[0];
 
             entry.UndoneAt = DateTime.UtcNow;

@@ -98,17 +98,17 @@ public static class AppUpdater
                 }
             }
 
-            // The hash is taken from the file as written, after the write stream is closed.
+            // The hash is taken from the file as written, after the write stream is closed, and the
+            // read stream is closed in turn before a mismatched file is deleted.
+            byte[] hash;
             using (var check = File.OpenRead(file))
+                hash = await SHA256.HashDataAsync(check);
+            // Convert.ToHexString gives uppercase, hence the case-insensitive comparison.
+            var actual = Convert.ToHexString(hash);
+            if (!actual.Equals(r.Sha256, StringComparison.OrdinalIgnoreCase))
             {
-                var hash = await SHA256.HashDataAsync(check);
-                // Convert.ToHexString gives uppercase, hence the case-insensitive comparison.
-                var actual = Convert.ToHexString(hash);
-                if (!actual.Equals(r.Sha256, StringComparison.OrdinalIgnoreCase))
-                {
-                    File.Delete(file);
-                    return "The downloaded update didn't match its checksum, so it was deleted and not installed.";
-                }
+                File.Delete(file);
+                return "The downloaded update didn't match its checksum, so it was deleted and not installed.";
             }
 
             // Only worth doing if our exe is itself signed — demanding a signature that

@@ -112,9 +112,11 @@ public static class Winget
         // command line.
         if (id.Length > 200 || id.Any(c => char.IsWhiteSpace(c) || c == '"')) return "Invalid package id.";
 
-        var r = await Proc.RunAsync(exe,
-                    ["upgrade", "--id", id, "--exact", "--silent",
-                     "--accept-package-agreements", "--accept-source-agreements", "--disable-interactivity"],
+        // An id that winget cut off ("…") can't match exactly; the part it showed is matched
+        // instead, and winget refuses it when more than one package fits.
+        string[] args = ["upgrade", "--id", id.TrimEnd('…'), "--silent",
+                         "--accept-package-agreements", "--accept-source-agreements", "--disable-interactivity"];
+        var r = await Proc.RunAsync(exe, id.EndsWith("…") ? args : [.. args, "--exact"],
                     TimeSpan.FromMinutes(15), Encoding.UTF8, ct);
 
         // The app upgraded itself — if the user scans again before the cache
@@ -181,8 +183,9 @@ public static class Winget
             if (id.Length == 0 || avail.Length == 0 || id.Contains(' ')) continue;
             if (ver.Equals("Unknown", StringComparison.OrdinalIgnoreCase)) continue;
 
-            // Strips the ellipsis winget adds when it truncates a long cell.
-            items.Add(new AppUpdate { Name = name.TrimEnd('…'), Id = id.TrimEnd('…'), Version = ver, Available = avail, Source = source });
+            // Strips the ellipsis winget adds when it truncates a long name; a cut-off id keeps it,
+            // so UpgradeAsync knows it isn't whole.
+            items.Add(new AppUpdate { Name = name.TrimEnd('…'), Id = id, Version = ver, Available = avail, Source = source });
         }
         return items;
     }

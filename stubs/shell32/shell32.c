@@ -16,9 +16,8 @@
 #define E_FAIL ((int32_t)0x80004005)
 #define E_INVALIDARG ((int32_t)0x80070057)
 
-#pragma pack(push, 4)
+/* The 64-bit shell's layout: natural alignment, so 4 bytes of padding follow cbSize (24 bytes). */
 typedef struct { uint32_t cbSize; int64_t i64Size; int64_t i64NumItems; } SHQUERYRBINFO;
-#pragma pack(pop)
 
 static int64_t total_bytes;
 static int failures;

@@ -1,15 +1,19 @@
 // Stand-in for Windows Package Manager (winget.exe) on non-Windows machines. It keeps its installed
 // packages in the tab-separated state file that WINGET_PACKAGES names (Name, Id, Version, Available,
 // Source) and answers the two calls SollaLin makes: `upgrade`, winget's table of packages whose
-// available version is newer, and `upgrade --id ID --exact ...`, which moves one to that version.
+// available version is newer (cut to 120 columns, as winget cuts a table wider than its console),
+// and `upgrade --id ID [--exact] ...`, which moves one to that version.
 using System.Text;
 
 namespace SollaLin.Stubs;
 
 internal static class Program
 {
-    // winget's own codes for "no package matched" and "no newer version", as an exit status keeps them.
-    private const int NoPackageFound = unchecked((int)0x8A150014), NoApplicableUpgrade = unchecked((int)0x8A15002B);
+    // winget's own codes for "no package matched", "no newer version" and "more than one matched", as an exit
+    // status keeps them.
+    private const int NoPackageFound = unchecked((int)0x8A150014), NoApplicableUpgrade = unchecked((int)0x8A15002B),
+        MultiplePackagesFound = unchecked((int)0x8A150016);
+    private const int TableWidth = 120;
 
     private sealed record Package(string Name, string Id, string Version, string Available, string Source);
 
@@ -33,7 +37,7 @@ internal static class Program
         }
         var idAt = Array.IndexOf(args, "--id");
         return idAt >= 0 && idAt + 1 < args.Length
-            ? Upgrade(state!, lines, packages, args[idAt + 1])
+            ? Upgrade(state!, lines, packages, args[idAt + 1], args.Contains("--exact"))
             : List(packages);
     }
 
@@ -48,6 +52,9 @@ internal static class Program
         var header = new[] { "Name", "Id", "Version", "Available", "Source" };
         var cells = rows.Select(p => new[] { p.Name, p.Id, p.Version, p.Available, p.Source }).ToList();
         var widths = header.Select((h, i) => cells.Select(c => c[i].Length).Append(h.Length).Max() + 1).ToArray();
+        // Too wide a table loses a character at a time from the wider of Name and Id; a cut cell ends in "…".
+        while (widths.Sum() > TableWidth) widths[widths[0] >= widths[1] ? 0 : 1]--;
+        cells.ForEach(c => { for (var i = 0; i < 2; i++) if (c[i].Length >= widths[i]) c[i] = c[i][..(widths[i] - 2)] + "…"; });
         string Row(string[] c) => string.Concat(c.Select((v, i) => i == c.Length - 1 ? v : v.PadRight(widths[i]))).TrimEnd();
         Console.WriteLine(Row(header));
         Console.WriteLine(new string('-', widths.Sum()));
@@ -56,9 +63,16 @@ internal static class Program
         return 0;
     }
 
-    private static int Upgrade(string state, List<string> lines, List<Package> packages, string id)
+    private static int Upgrade(string state, List<string> lines, List<Package> packages, string id, bool exact)
     {
-        var p = packages.FirstOrDefault(x => x.Id == id);
+        // Without --exact the id matches any package id that contains it, case aside.
+        var found = packages.Where(x => exact ? x.Id == id : x.Id.IndexOf(id, StringComparison.OrdinalIgnoreCase) >= 0).ToList();
+        if (found.Count > 1)
+        {
+            Console.WriteLine("Multiple packages found matching input criteria. Please refine the input.");
+            return MultiplePackagesFound;
+        }
+        var p = found.FirstOrDefault();
         if (p is null)
         {
             Console.WriteLine("No installed package found matching input criteria.");
@@ -71,7 +85,7 @@ internal static class Program
             return NoApplicableUpgrade;
         }
         Console.WriteLine($"Found {p.Name} [{p.Id}] Version {p.Available}");
-        var at = lines.FindIndex(l => l.Split('\t') is { Length: >= 5 } c && c[1] == id);
+        var at = lines.FindIndex(l => l.Split('\t') is { Length: >= 5 } c && c[1] == p.Id);
         lines[at] = string.Join("\t", p.Name, p.Id, p.Available, p.Available, p.Source);
         File.WriteAllLines(state, lines);
         Console.WriteLine("Successfully installed");

@@ -41,8 +41,9 @@ public class ProtectionTests
         Assert.Equal((CheckStatus.Fail, Severity.High), Of(weak["defender.signatures"]));
         Assert.Equal("defenderAction", weak["defender.signatures"].FixOps.Single().Type);
         Assert.Equal((CheckStatus.Warn, Severity.Low), Of(weak["defender.pua"]));
-        // A Defender that never ran a quick scan reports the largest age; that isn't "over a month".
-        Assert.Equal(CheckStatus.Pass, weak["defender.scan"].Status);
+        // A Defender that never ran a quick scan reports the largest age; that is neither "over a
+        // month" nor a recent scan.
+        Assert.False(weak.ContainsKey("defender.scan"));
     }
 
     [Fact]

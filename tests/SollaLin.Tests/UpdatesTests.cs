@@ -44,6 +44,18 @@ public class UpdatesTests
     }
 
     [Fact]
+    public async Task An_id_that_winget_cut_off_still_upgrades_its_package()
+    {
+        InstallWinget();
+        File.AppendAllText(StateFile, "Contoso Data Protection Suite Enterprise Edition (x64)\tContoso.DataProtectionSuite.EnterpriseEdition.x64\t3.1.0\t3.2.0\twinget\n");
+        var cut = (await Winget.ListAsync(TimeSpan.Zero))!.Updates.Single(u => u.Id.StartsWith("Contoso."));
+        Assert.EndsWith("…", cut.Id);
+
+        Assert.Null(await Winget.UpgradeAsync(cut.Id));
+        Assert.Contains("Contoso.DataProtectionSuite.EnterpriseEdition.x64\t3.2.0\t3.2.0", File.ReadAllText(StateFile));
+    }
+
+    [Fact]
     public async Task Upgrade_reports_why_it_failed()
     {
         InstallWinget();
@@ -67,7 +79,7 @@ public class UpdatesTests
 
         var items = Winget.Parse(output);
 
-        Assert.Equal(["Google.Chrome", "Vendor.VeryLongAppId"], items.Select(i => i.Id));
+        Assert.Equal(["Google.Chrome", "Vendor.VeryLongAppId…"], items.Select(i => i.Id));
         Assert.Equal(("Google Chrome", "130.0.1", "131.0.2", "winget"), (items[0].Name, items[0].Version, items[0].Available, items[0].Source));
         Assert.Equal("A Very Long App Nam", items[1].Name);
         Assert.Empty(Winget.Parse("No installed package found matching input criteria."));

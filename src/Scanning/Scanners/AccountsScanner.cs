@@ -183,8 +183,8 @@ public sealed class AccountsScanner : IScanner
         // Machine policy wins if set.
         var policy = Reg.GetInt(@"HKLM\SOFTWARE\Microsoft\Windows\CurrentVersion\Policies\System", "InactivityTimeoutSecs");
         // Timeouts are in seconds, so 900 is 15 minutes; a shorter time is shown as whole minutes,
-        // so 90 becomes 1.
-        if (policy is > 0 and <= 900) { yield return Check.Pass("accounts.lock", C, "Your PC locks when you step away", $"It locks after {policy / 60} minutes of inactivity."); yield break; }
+        // so 90 becomes 1, and one under a minute in seconds.
+        if (policy is > 0 and <= 900) { yield return Check.Pass("accounts.lock", C, "Your PC locks when you step away", $"It locks after {(policy < 60 ? $"{policy} seconds" : $"{policy / 60} minutes")} of inactivity."); yield break; }
 
         // Screen saver with lock-on-resume (the classic enforced desktop setting).
         var ssActive = Reg.GetString(@"HKCU\Control Panel\Desktop", "ScreenSaveActive") == "1"
@@ -194,7 +194,7 @@ public sealed class AccountsScanner : IScanner
         int.TryParse(Reg.GetString(@"HKCU\Control Panel\Desktop", "ScreenSaveTimeOut"), out var ssTimeout);
         if (ssActive && secure && ssTimeout is > 0 and <= 900)
         {
-            yield return Check.Pass("accounts.lock", C, "Your PC locks when you step away", $"The screen locks after {ssTimeout / 60} minutes.");
+            yield return Check.Pass("accounts.lock", C, "Your PC locks when you step away", $"The screen locks after {(ssTimeout < 60 ? $"{ssTimeout} seconds" : $"{ssTimeout / 60} minutes")}.");
             yield break;
         }
 

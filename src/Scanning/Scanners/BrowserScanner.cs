@@ -266,10 +266,12 @@ public sealed class BrowserScanner : IScanner
         {
             // Fall back to Extensions\<id>\<version>\
             var candidate = Path.Combine(profileDir, "Extensions", extId);
-            // The ordinal descending sort is by text, not by version number. Given "9.0_0" and
-            // "10.0_0", "9.0_0" is picked. An id folder with no subfolders gives null.
+            // The descending sort is by version number: each dotted part of the folder name before
+            // "_" is padded, so given "9.0_0" and "10.0_0", "10.0_0" is picked. An id folder with no
+            // subfolders gives null.
             extDir = Directory.Exists(candidate)
-                ? Directory.EnumerateDirectories(candidate).OrderByDescending(d => d, StringComparer.Ordinal).FirstOrDefault()
+                ? Directory.EnumerateDirectories(candidate).OrderByDescending(d => string.Join(".",
+                      Path.GetFileName(d).Split('_')[0].Split('.').Select(part => part.PadLeft(10, '0'))), StringComparer.Ordinal).FirstOrDefault()
                 : null;
         }
 

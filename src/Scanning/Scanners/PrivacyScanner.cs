@@ -226,7 +226,7 @@ public sealed class PrivacyScanner : IScanner
             .WithFix("Stop sharing typing data",
                 "Stops sending inking and typing samples to Microsoft.",
                 FixOp.RegDword(@"HKCU\Software\Microsoft\Input\TIPC", "Enabled", 0))
-            .WithGuide("ms-settings:privacy-speechtyping", "Open Inking & typing settings",
+            .WithGuide("ms-settings:privacy-feedback", "Open Diagnostics & feedback",
                 "Open Settings > Privacy & security > Diagnostics & feedback.",
                 "Turn off Improve inking and typing.");
     }

@@ -133,12 +133,13 @@ public sealed class ProtectionScanner : IScanner
             findings.Add(Check.Pass("defender.pua", C, "Unwanted apps are blocked", "Defender blocks adware and bundled junk."));
 
         long? scanAge = Wmi.Long(defender, "QuickScanAge");
-        // A brand-new Defender install can report 4294967295 (the maximum) because it has never run a quick scan
+        // A brand-new Defender install can report 4294967295 (the maximum) because it has never run a
+        // quick scan; that gives neither a warning nor a pass.
         if (scanAge is > 30 and < 100000)
             findings.Add(Check.WithFix(Check.Warn("defender.scan", C, Severity.Low, "No virus scan in over a month",
                     $"Defender's last quick scan was {scanAge} days ago. Real-time protection still runs, but a scan double-checks what's already on your PC."),
                 "Run a quick scan now", "Runs a Microsoft Defender quick scan. This takes a few minutes.", FixOp.DefenderAction("quickScan")));
-        else if (scanAge != null)
+        else if (scanAge is <= 30)
             findings.Add(Check.Pass("defender.scan", C, "Scanned recently", "Defender has run a scan in the last month."));
 
         return findings;

@@ -294,12 +294,14 @@ public sealed class StartupScanner : IScanner
                     "This task tries to run a program that's no longer there. It's leftover clutter from an uninstalled app.");
             }
 
-            if (flag is not null)
+            // A task with several exec actions is one entry per action; it is reported once, for
+            // its first flagged action.
+            if (flag is not null && !findings.Any(f => f.Id == id))
             {
                 flagged++;
                 findings.Add(flag
                     .WithEvidence(new[] { $"Task: {t.Path}", $"Runs: {t.Command}",
-                        trust.Signed ? $"Signed by: {trust.Publisher}" : "Not digitally signed" })
+                        trust.Signed ? $"Signed by: {trust.Publisher ?? "a verified publisher"}" : "Not digitally signed" })
                     .WithFix("Disable this task", "Turns the scheduled task off without deleting it.",
                         FixOp.Task(t.Path, enable: false))
                     .WithGuide(link: "control:schedtasks", linkLabel: "Open Task Scheduler",
@@ -309,7 +311,7 @@ public sealed class StartupScanner : IScanner
 
         if (flagged == 0)
             findings.Add(Check.Pass("tasks.trusted", C, "Scheduled tasks look trustworthy",
-                $"{tasks.Count} scheduled tasks from your apps checked. Nothing suspicious found."));
+                $"{tasks.Select(t => t.Path).Distinct().Count()} scheduled tasks from your apps checked. Nothing suspicious found."));
 
         return findings;
     }

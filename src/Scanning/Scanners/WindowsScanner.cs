@@ -92,8 +92,10 @@ public sealed class WindowsScanner : IScanner
         // highest build not above the running one, so build 22631 with any revision maps to 23H2.
         var release = Releases.LastOrDefault(r => r.Build <= build);
         // The default tuple has Build 0. That only happens when the build is older than every
-        // listed release (below 19041), so there is no end date to show.
-        if (release.Build == 0)
+        // listed release (below 19041), so there is no end date to show. Managed editions go on to
+        // the informational result below: long-term-servicing and server builds that old may still
+        // be supported.
+        if (release.Build == 0 && !managed)
         {
             return Check.WithGuide(
                 Check.Fail("os.support", C, Severity.Critical,
@@ -119,7 +121,7 @@ public sealed class WindowsScanner : IScanner
         // failure, because their schedule isn't in Releases.
         if (managed && days < 0)
             return Check.Info("os.support", C, "Windows version support",
-                $"{name} ({release.Name}). Enterprise and Education editions get longer support. Check your organization's schedule.");
+                $"{name} ({release.Name ?? "older than Windows 10 version 2004"}). Enterprise and Education editions get longer support. Check your organization's schedule.");
         if (days < 0)
         {
             bool win10 = build < 22000;
