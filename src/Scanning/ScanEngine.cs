@@ -87,7 +87,7 @@ public static class ScanEngine
                     Log.Error($"Scanner {s.Name} crashed", ex);
                     // A crashed scanner still fills its slot with one error finding, so the
                     // SelectMany below never meets a null slot.
-                    bag[i] = [Check.Error(s.Name.ToLowerInvariant(), "system", s.Name, ex)];
+                    bag[i] = [Check.Error(s.Name.ToLowerInvariant(), Categories.System, s.Name, ex)];
                 }
                 Log.Info($"Scanner {s.Name}: {bag[i].Count} checks in {sw.ElapsedMilliseconds} ms");
                 // Interlocked keeps the count correct when scanners finish at the same time;

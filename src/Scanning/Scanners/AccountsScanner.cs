@@ -11,7 +11,7 @@ namespace SollaLin.Scanning.Scanners;
 public sealed class AccountsScanner : IScanner
 {
     public string Name => "Accounts";
-    private const string C = "accounts";
+    private const string C = Categories.Accounts;
 
     /// <summary>
     /// This call and GetTokenInformation need SetLastError so that HasBlankPassword can read the

@@ -14,7 +14,7 @@ namespace SollaLin.Scanning.Scanners;
 public sealed class BrowserScanner : IScanner
 {
     public string Name => "Browsers";
-    private const string C = "browsers";
+    private const string C = Categories.Browsers;
 
     private static readonly string Local = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
     private static readonly string Roaming = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);

@@ -15,7 +15,7 @@ namespace SollaLin.Scanning.Scanners;
 public sealed class NetworkScanner : IScanner
 {
     public string Name => "Network";
-    private const string C = "network";
+    private const string C = Categories.Network;
 
     // Services that have no business being reachable from the network, and why.
     private static readonly Dictionary<int, (string Name, Severity Sev, string Why)> RiskyPorts = new()

@@ -41,7 +41,7 @@ public sealed class PrivacyScanner : IScanner
         return all;
     }
 
-    private const string C = "privacy";
+    private const string C = Categories.Privacy;
 
     private static readonly string[] SuggestionValues =
     [

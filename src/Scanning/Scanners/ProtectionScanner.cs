@@ -5,7 +5,7 @@ namespace SollaLin.Scanning.Scanners;
 
 public sealed class ProtectionScanner : IScanner
 {
-    private const string C = "protection";
+    private const string C = Categories.Protection;
     public string Name => "Protection";
 
     public IEnumerable<Finding> Run(ScanContext ctx)

@@ -10,7 +10,7 @@ namespace SollaLin.Scanning.Scanners;
 public sealed class SoftwareScanner : IScanner
 {
     public string Name => "Software";
-    private const string C = "apps";
+    private const string C = Categories.Apps;
 
     /// <summary>Programs that no longer get any security fixes, and the fix-up advice for them.</summary>
     private static readonly Rule[] Rules =

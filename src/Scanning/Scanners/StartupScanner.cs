@@ -9,7 +9,7 @@ namespace SollaLin.Scanning.Scanners;
 /// </summary>
 public sealed class StartupScanner : IScanner
 {
-    private const string C = "apps";
+    private const string C = Categories.Apps;
 
     public string Name => "Startup";
 

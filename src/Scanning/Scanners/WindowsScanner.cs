@@ -12,7 +12,7 @@ public sealed class WindowsScanner : IScanner
     /// <summary>
     /// Category tag passed to every finding from this scanner.
     /// </summary>
-    private const string C = "system";
+    private const string C = Categories.System;
 
     private static readonly (int Build, string Name, DateTime End)[] Releases =
     {
