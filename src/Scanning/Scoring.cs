@@ -44,8 +44,8 @@ public static class Scoring
         // Any severity at or above Medium counts in full, which is how Critical and High reach the
         // total uncapped.
         var hard = list.Where(f => f.Severity >= Severity.Medium).Sum(Points);
-        var poor = Math.Min(LowCapPerCategory, list.Where(f => f.Severity == Severity.Low).Sum(Points));
-        return hard + poor;
+        var low = Math.Min(LowCapPerCategory, list.Where(f => f.Severity == Severity.Low).Sum(Points));
+        return hard + low;
     }
 
     public static int Score(IEnumerable<Finding> findings)

@@ -33,18 +33,18 @@ public sealed class AccountsScanner : IScanner
         List<Finding> all = [];
         // Wraps each check so a throw inside it turns into an error finding under that ID and the
         // remaining checks still run.
-        void kr(string id, string title, Func<IEnumerable<Finding>> f)
+        void Try(string id, string title, Func<IEnumerable<Finding>> f)
         {
             try { all.AddRange(f()); }
             catch (Exception ex) { Log.Error($"Check {id} failed", ex); all.Add(Check.Error(id, C, title, ex)); }
         }
 
-        kr("accounts.autologon", "Automatic sign-in", AutoLogon);
+        Try("accounts.autologon", "Automatic sign-in", AutoLogon);
         // The wrapper's ID is only used if LocalAccounts throws; when it runs normally it also
         // reports accounts.blank_password.
-        kr("accounts.guest", "Local accounts", LocalAccounts);
-        kr("accounts.admin", "Administrator use", DailyAdmin);
-        kr("accounts.lock", "Screen lock", ScreenLock);
+        Try("accounts.guest", "Local accounts", LocalAccounts);
+        Try("accounts.admin", "Administrator use", DailyAdmin);
+        Try("accounts.lock", "Screen lock", ScreenLock);
 
 
         return all;

@@ -134,7 +134,7 @@ public sealed class BrowserScanner : IScanner
     /// Returns null as soon as a step is missing or the current value is not an object. For
     /// example, ("a","b") on {"a":1} gives null.
     /// </summary>
-    private static JsonElement? Path_(JsonElement root, params string[] path)
+    private static JsonElement? Nested(JsonElement root, params string[] path)
     {
         JsonElement cur = root;
         foreach (var p in path)
@@ -171,7 +171,7 @@ public sealed class BrowserScanner : IScanner
             foreach (var file in new[] { prefs, secure })
             {
                 if (file == null) continue;
-                var s = Path_(file.RootElement, "extensions", "settings");
+                var s = Nested(file.RootElement, "extensions", "settings");
                 if (s is { ValueKind: JsonValueKind.Object } obj)
                     foreach (var ext in obj.EnumerateObject())
                         settings[ext.Name] = ext.Value;
@@ -187,7 +187,7 @@ public sealed class BrowserScanner : IScanner
             {
                 // Only an explicit false is reported. A missing key is treated as the browser
                 // default and gives no finding.
-                if (Path_(root, "safebrowsing", "enabled") is { ValueKind: JsonValueKind.False })
+                if (Nested(root, "safebrowsing", "enabled") is { ValueKind: JsonValueKind.False })
                     list.Add(Check.WithGuide(
                         Check.Fail($"browser.{b.Key}.safebrowsing", C, Severity.High,
                             $"Safe Browsing is off in {label}",
@@ -198,7 +198,7 @@ public sealed class BrowserScanner : IScanner
 
                 // Limited to the "chrome" key, although IsChrome is also true for Brave and
                 // Vivaldi.
-                if (b.Key == "chrome" && Path_(root, "profile", "password_manager_leak_detection") is { ValueKind: JsonValueKind.False })
+                if (b.Key == "chrome" && Nested(root, "profile", "password_manager_leak_detection") is { ValueKind: JsonValueKind.False })
                     list.Add(Check.WithGuide(
                         Check.Warn($"browser.{b.Key}.leaks", C, Severity.Low,
                             $"Password leak warnings are off in {label}",
@@ -208,7 +208,7 @@ public sealed class BrowserScanner : IScanner
                         "Turn on \"Warn you if passwords are exposed in a data breach\"."));
 
                 // 0 means third-party cookies are allowed.
-                if (Path_(root, "profile", "cookie_controls_mode") is { ValueKind: JsonValueKind.Number } cck && cck.GetInt32() == 0)
+                if (Nested(root, "profile", "cookie_controls_mode") is { ValueKind: JsonValueKind.Number } cookieMode && cookieMode.GetInt32() == 0)
                     list.Add(Check.WithGuide(
                         Check.Warn($"browser.{b.Key}.cookies", C, Severity.Low,
                             $"Third-party cookies are allowed in {label}",
@@ -223,7 +223,7 @@ public sealed class BrowserScanner : IScanner
 
     /// <summary>The profile's display name, if one is set.</summary>
     private static string? DisplayProfileName(JsonElement root) =>
-        Path_(root, "profile", "name") is { ValueKind: JsonValueKind.String } e ? e.GetString() : null;
+        Nested(root, "profile", "name") is { ValueKind: JsonValueKind.String } e ? e.GetString() : null;
 
     /// <summary>
     /// Decide whether a single extension is worth reporting. Most extensions are
@@ -316,15 +316,15 @@ public sealed class BrowserScanner : IScanner
             var powerful = perms.Where(p => PowerfulPermissions.Contains(p)).Distinct().ToList();
 
             // External sources are the classic adware foothold.
-            bool externalSource = location is 4 or 8 || !fromWebstore && !external && !(location == 1);
+            bool externalSource = location is 4 or 8 || !fromWebstore && !external && location != 1;
 
-            var what = new List<string>
+            var evidence = new List<string>
             {
                 $"Browser: {label}",
                 $"Extension ID: {extId}",
             };
-            if (broadHosts) what.Add("Can read and change data on all websites");
-            if (powerful.Count > 0) what.Add("Powerful permissions: " + string.Join(", ", powerful));
+            if (broadHosts) evidence.Add("Can read and change data on all websites");
+            if (powerful.Count > 0) evidence.Add("Powerful permissions: " + string.Join(", ", powerful));
 
             string id = $"browser.ext:{b.Key}:{extId}";
             string extUrl = $"browser:{b.Key}:{(b.Key == "edge" ? "edge" : "chrome")}://extensions/?id={extId}";
@@ -345,7 +345,7 @@ public sealed class BrowserScanner : IScanner
                     Check.Fail(id, C, broadHosts ? Severity.High : Severity.Medium,
                         $"Extension installed outside the store: {name}",
                         $"This {b.Name} extension didn't come from the official store. Adware and data-stealing extensions are often installed this way.",
-                        broadHosts ? "It can read and change everything on every website you visit, including passwords you type." : null), what),
+                        broadHosts ? "It can read and change everything on every website you visit, including passwords you type." : null), evidence),
                     extUrl, "Open extensions page", steps);
 
             // Reached only by store or location-1 extensions. Needs both broad hosts and at least
@@ -354,14 +354,14 @@ public sealed class BrowserScanner : IScanner
                 return Check.WithGuide(Check.WithEvidence(
                     Check.Warn(id, C, Severity.Medium,
                         $"Extension with full access: {name}",
-                        "This extension can read and change everything on every website, and has extra powerful permissions. That's fine for well-known tools like password managers or ad blockers. Make sure you trust it.", null), what),
+                        "This extension can read and change everything on every website, and has extra powerful permissions. That's fine for well-known tools like password managers or ad blockers. Make sure you trust it.", null), evidence),
                     extUrl, "Open extensions page", steps);
 
             if (broadHosts)
             {
                 // Info findings get their guide fields set directly rather than through WithGuide.
                 var f = Check.WithEvidence(Check.Info(id, C, $"Extension can read all websites: {name}",
-                    "This store extension can see and change the content of every site you visit. Keep it only if you use it and trust who made it."), what);
+                    "This store extension can see and change the content of every site you visit. Keep it only if you use it and trust who made it."), evidence);
                 f.GuideSteps.AddRange(steps);
                 f.GuideLink = extUrl;
                 f.GuideLinkLabel = "Open extensions page";

@@ -311,15 +311,15 @@ public sealed class NetworkScanner : IScanner
     private static IEnumerable<Finding> Wifi()
     {
         var findings = new List<Finding>();
-        var win = NetNative.CurrentWifi();
+        var connections = NetNative.CurrentWifi();
 
         // Several adapters can each report a connection, and each gets its own "wifi.current"
         // finding. An empty list gives one info finding instead.
-        if (win.Count == 0)
+        if (connections.Count == 0)
             findings.Add(Check.Info("wifi.current", C, "Not connected to Wi-Fi",
                 "This PC isn't on Wi-Fi right now, so there's no Wi-Fi security to check."));
 
-        foreach (var c in win)
+        foreach (var c in connections)
         {
             var name = string.IsNullOrEmpty(c.Ssid) ? "your current Wi-Fi" : "\"" + c.Ssid + "\"";
             // 1 = open (WEP when encrypted), 2 = shared key (WEP), 3 and 4 = the original WPA.

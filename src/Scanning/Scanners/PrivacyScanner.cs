@@ -17,26 +17,26 @@ public sealed class PrivacyScanner : IScanner
         // Wraps each check so one failing registry read or parse becomes an Error finding for that
         // id and the remaining checks still run. A check that returns null adds nothing to the
         // results.
-        void Run2(string id, string title, Func<Finding?> f)
+        void Try(string id, string title, Func<Finding?> f)
         {
             try { if (f() is { } r) all.Add(r); }
             catch (Exception ex) { Log.Error($"Check {id} failed", ex); all.Add(Check.Error(id, C, title, ex)); }
         }
 
-        Run2("privacy.ad_id", "Advertising ID", AdvertisingId);
-        Run2("privacy.tailored", "Tailored experiences", Tailored);
-        Run2("privacy.diagnostics", "Diagnostic data", Diagnostics);
-        Run2("privacy.app_tracking", "App launch tracking", AppTracking);
-        Run2("privacy.lang_list", "Language list", LanguageList);
-        Run2("privacy.suggestions", "Suggestions and ads", Suggestions);
-        Run2("privacy.clipboard", "Clipboard sync", CloudClipboard);
-        Run2("privacy.speech", "Online speech recognition", OnlineSpeech);
-        Run2("privacy.inking", "Inking and typing data", Inking);
+        Try("privacy.ad_id", "Advertising ID", AdvertisingId);
+        Try("privacy.tailored", "Tailored experiences", Tailored);
+        Try("privacy.diagnostics", "Diagnostic data", Diagnostics);
+        Try("privacy.app_tracking", "App launch tracking", AppTracking);
+        Try("privacy.lang_list", "Language list", LanguageList);
+        Try("privacy.suggestions", "Suggestions and ads", Suggestions);
+        Try("privacy.clipboard", "Clipboard sync", CloudClipboard);
+        Try("privacy.speech", "Online speech recognition", OnlineSpeech);
+        Try("privacy.inking", "Inking and typing data", Inking);
         // The first argument is the consent store key name. For the camera this is "webcam", which
         // differs from the noun shown to the user.
-        Run2("privacy.camera", "Camera access", () => Capability("webcam", "privacy.camera", "camera", "ms-settings:privacy-webcam"));
-        Run2("privacy.microphone", "Microphone access", () => Capability("microphone", "privacy.microphone", "microphone", "ms-settings:privacy-microphone"));
-        Run2("privacy.location", "Location access", () => Capability("location", "privacy.location", "location", "ms-settings:privacy-location"));
+        Try("privacy.camera", "Camera access", () => Capability("webcam", "privacy.camera", "camera", "ms-settings:privacy-webcam"));
+        Try("privacy.microphone", "Microphone access", () => Capability("microphone", "privacy.microphone", "microphone", "ms-settings:privacy-microphone"));
+        Try("privacy.location", "Location access", () => Capability("location", "privacy.location", "location", "ms-settings:privacy-location"));
 
         return all;
     }

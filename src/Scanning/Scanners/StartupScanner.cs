@@ -241,11 +241,11 @@ public sealed class StartupScanner : IScanner
                     if (!(bool)t.Enabled) continue;
 
                     dynamic defn = t.Definition;
-                    dynamic c = defn.Actions;
-                    int ac = c.Count;
-                    for (int ai = 1; ai <= ac; ai++)
+                    dynamic actions = defn.Actions;
+                    int actionCount = actions.Count;
+                    for (int ai = 1; ai <= actionCount; ai++)
                     {
-                        dynamic a = c[ai];
+                        dynamic a = actions[ai];
                         // Action type 0 is an exec action. Email, message and COM handler actions
                         // have no program path to check.
                         if ((int)a.Type != 0) continue; // exec actions only

@@ -310,12 +310,12 @@ public sealed class WindowsScanner : IScanner
     static Finding SecureBoot()
     {
         const string k = @"HKLM\SYSTEM\CurrentControlSet\Control\SecureBoot\State";
-        int? b = Reg.GetInt(k, "UEFISecureBootEnabled");
-        if (b == 1)
+        int? enabled = Reg.GetInt(k, "UEFISecureBootEnabled");
+        if (enabled == 1)
             return Check.Pass("secureboot", C, "Secure Boot is on", "Only trusted software can load while your PC starts.");
         // A missing value is taken to mean the PC boots in legacy BIOS mode. Any value other than
         // 1 or null means supported but off.
-        if (b == null)
+        if (enabled == null)
             return Check.Info("secureboot", C, "Secure Boot isn't available",
                 "This PC starts in legacy (BIOS) mode, so Secure Boot can't be used. Newer PCs start in UEFI mode, which supports it.");
         // No launch target is given because the setting lives in firmware. The guide steps are the
@@ -336,9 +336,9 @@ public sealed class WindowsScanner : IScanner
 
     static Finding MemoryIntegrity()
     {
-        int? b = Reg.GetInt(@"HKLM\SYSTEM\CurrentControlSet\Control\DeviceGuard\Scenarios\HypervisorEnforcedCodeIntegrity", "Enabled");
+        int? enabled = Reg.GetInt(@"HKLM\SYSTEM\CurrentControlSet\Control\DeviceGuard\Scenarios\HypervisorEnforcedCodeIntegrity", "Enabled");
         // Anything other than 1, including a missing value, is reported as off.
-        if (b == 1)
+        if (enabled == 1)
             return Check.Pass("hvci", C, "Memory integrity is on",
                 "Windows checks that drivers are trustworthy before letting them run.");
         return Check.WithGuide(
