@@ -74,9 +74,6 @@ public static class CleanupEngine
             // The process name is the executable's file name without .exe; with no known path the
             // browser key stands in as the name.
             var process = b.ExePath is null ? b.Key : Path.GetFileNameWithoutExtension(b.ExePath);
-            // Copies the loop variable into a local so the Folders lambda, run later, refers to
-            // this browser.
-            var browser = b; // capture
             yield return new Target(
                 $"browser.{b.Key}",
                 $"{b.Name} cache",
@@ -85,11 +82,11 @@ public static class CleanupEngine
                 DefaultSelected: true,
                 Folders: () =>
                 {
-                    if (!Directory.Exists(browser.UserDataDir))
+                    if (!Directory.Exists(b.UserDataDir))
                         return Array.Empty<string>();
                     // Only "Default" and "Profile N" folders are profiles; other entries under the
                     // user data folder are not touched.
-                    return Directory.EnumerateDirectories(browser.UserDataDir)
+                    return Directory.EnumerateDirectories(b.UserDataDir)
                         .Where(d => Path.GetFileName(d) == "Default"
                                     || Path.GetFileName(d).StartsWith("Profile ", StringComparison.Ordinal))
                         .SelectMany(p => new[]

@@ -210,11 +210,11 @@ public sealed class Bridge
                 if (Bool(p, "ignore")) s.Ignored.Add(fid);
                 s.Save();
                 var last = ScanEngine.LastResult();
-                // The last result is saved again after the ignore list changes, presumably so
-                // stored findings reflect the change; then the refreshed payload is returned.
+                // The last result is saved again after the ignore list changes, so the stored
+                // findings and score reflect it; then the refreshed payload is returned.
                 if (last is not null) ScanEngine.SaveResult(last);
                 _ = AccountService.PushPrefsAsync();
-                return ScanPayload(null);
+                return ScanPayload();
             }
 
             case "cleanup.analyze":
@@ -319,7 +319,7 @@ public sealed class Bridge
         {
             appVersion = AppInfo.Version,
             isAdmin = AppInfo.IsAdmin,
-            os = SollaLin.Scanning.Scanners.WindowsScanner.OsInfo().Item2,
+            os = WindowsScanner.OsInfo().Name,
             machine = Environment.MachineName,
             apiHost = new Uri(AppInfo.ApiBase).Host,
             signedIn = Session.SignedIn,

@@ -345,7 +345,7 @@ public sealed class MainForm : Form
                 try
                 {
                     var notices = await BackgroundWork.ScheduledScanAsync();
-                    _bridge.Emit("scanFinished", _bridge.ScanPayload(null, null));
+                    _bridge.Emit("scanFinished", _bridge.ScanPayload());
                     if (notices.Count > 0)
                     {
                         // Only the first notice becomes a balloon, so the others don't cover it.

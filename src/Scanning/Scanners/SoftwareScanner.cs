@@ -4,7 +4,7 @@ using SollaLin.Core;
 namespace SollaLin.Scanning.Scanners;
 
 /// <summary>
-/// Looks at the software installed on this machine list: flags programs that have stopped getting
+/// Looks at the software installed on this machine: flags programs that have stopped getting
 /// security fixes, and (asking Windows' own update tool) which installed apps have updates waiting.
 /// </summary>
 public sealed class SoftwareScanner : IScanner
